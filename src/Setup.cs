@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Drawing = System.Drawing.Image;
 using Process = System.Diagnostics.Process;
 
 /// <summary>
@@ -218,7 +217,7 @@ sealed class Setup : Form
         PictureBox hero = new PictureBox { Dock = DockStyle.Top, Height = 130, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(17, 31, 34) };
         // The image is copied into a new Bitmap so the resource stream and the decoded image can
         // both be disposed.
-        using (Stream image = Assembly.GetExecutingAssembly().GetManifestResourceStream("gameplay.jpg")) using (Drawing source = Drawing.FromStream(image)) hero.Image = new Bitmap(source);
+        using (Stream image = Assembly.GetExecutingAssembly().GetManifestResourceStream("gameplay.jpg")) using (Image source = Image.FromStream(image)) hero.Image = new Bitmap(source);
         FlowLayoutPanel content = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(20, 8, 12, 8) };
         // WinForms docks controls in reverse order of addition, so the top picture docks first and
         // the content panel fills the space below it.
