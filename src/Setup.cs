@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Process = System.Diagnostics.Process;
 
 /// <summary>
 /// Expected lowercase hex SHA-256 digests of the two embedded resources, plus the product code
